@@ -310,20 +310,6 @@ int usb_cam_get_img_file(int sn, char *folder, char *fname)
     return 0;
 }
 
-int usb_cam_get_log_file(int sn, char *fn)
-{
-    char dir[PATH_MAX];
-    cam_state *cam = find_cam(sn, dir);
-    FILE *f;
-    if (cam == NULL || (f = fopen(fn, "w")) == NULL)
-    {
-        return -1;
-    }
-    fprintf(f, "camera %d\nmodel SgFGRun stand-in\nversion %s\ndebug level %d\npictures %d\n",
-        sn, cam->dev_ver[0] ? cam->dev_ver : "1.0", debug_level, find_pic(dir, -1, NULL, NULL));
-    return fclose(f) == 0 ? 0 : -1;
-}
-
 int usb_cam_get_img_cnt(int sn, int *img_cnt)
 {
     char dir[PATH_MAX];
@@ -572,4 +558,20 @@ int usb_cam_get_img_dir_info(int sn, int *cnt, int *img_dir_info)
     *cnt = 1;
     img_dir_info[0] = img_cnt;
     return 0;
+}
+
+int usb_cam_get_log_file(int sn, char *fn)
+{
+    char cam_model[NAME_LEN];
+    char dev_ver[NAME_LEN];
+    int img_cnt;
+    FILE *f;
+    if (usb_cam_get_model(sn, cam_model) != 0 || usb_cam_get_dev_ver(sn, dev_ver) != 0
+        || usb_cam_get_img_cnt(sn, &img_cnt) != 0 || (f = fopen(fn, "w")) == NULL)
+    {
+        return -1;
+    }
+    fprintf(f, "camera %d\nmodel %s\nversion %s\ndebug level %d\npictures %d\n",
+        sn, cam_model, dev_ver, debug_level, img_cnt);
+    return fclose(f) == 0 ? 0 : -1;
 }
