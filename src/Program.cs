@@ -44,6 +44,9 @@ namespace FlyCamAdmin
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, System.Windows.MessageBoxButton.OK);
+                // Stops the timer once the box is closed, so it can't close a later box with
+                // the same title.
+                timer.Stop();
             }
         }
 
@@ -75,6 +78,7 @@ namespace FlyCamAdmin
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, System.Windows.MessageBoxButton.OK);
+                timer.Stop();
             }
         }
 
@@ -106,6 +110,7 @@ namespace FlyCamAdmin
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, btn);
+                timer.Stop();
             }
         }
 
@@ -136,6 +141,7 @@ namespace FlyCamAdmin
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, System.Windows.MessageBoxButton.OK, icon);
+                timer.Stop();
             }
         }
 
@@ -166,6 +172,7 @@ namespace FlyCamAdmin
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, btn, icon);
+                timer.Stop();
             }
         }
 
@@ -176,8 +183,8 @@ namespace FlyCamAdmin
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // The window is matched by caption alone with no class name, so the first top-level
-            // window whose title equals MsgTitle is the one closed. If the user already closed the
-            // box, no match is found and nothing is sent.
+            // window whose title equals MsgTitle is the one closed. If the user closes the box
+            // first, the constructor stops the timer when Show returns.
             IntPtr msgBoxHwnd = WinAPI.FindWindow(null, MsgTitle);
             if (msgBoxHwnd != IntPtr.Zero)
             {
