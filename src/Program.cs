@@ -38,8 +38,7 @@ namespace FlyCamAdmin
                 // The timer must be started before Show, because Show blocks this thread until the
                 // box is closed by the user or by Timer_Elapsed.
                 timer = new Timer(time);
-                timer.Elapsed += new ElapsedEventHandler(
-                    Timer_Elapsed);
+                timer.Elapsed += Timer_Elapsed;
                 // Fires only once, so each box gets a single close attempt.
                 timer.AutoReset = false;
                 timer.Enabled = true;
@@ -73,8 +72,7 @@ namespace FlyCamAdmin
                     time = 3000;
                 }
                 timer = new Timer(time);
-                timer.Elapsed += new ElapsedEventHandler(
-                    Timer_Elapsed);
+                timer.Elapsed += Timer_Elapsed;
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, System.Windows.MessageBoxButton.OK);
@@ -105,8 +103,7 @@ namespace FlyCamAdmin
                     time = 3000;
                 }
                 timer = new Timer(time);
-                timer.Elapsed += new ElapsedEventHandler(
-                    Timer_Elapsed);
+                timer.Elapsed += Timer_Elapsed;
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, btn);
@@ -136,8 +133,7 @@ namespace FlyCamAdmin
                     time = 3000;
                 }
                 timer = new Timer(time);
-                timer.Elapsed += new ElapsedEventHandler(
-                    Timer_Elapsed);
+                timer.Elapsed += Timer_Elapsed;
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, System.Windows.MessageBoxButton.OK, icon);
@@ -167,8 +163,7 @@ namespace FlyCamAdmin
                     time = 3000;
                 }
                 timer = new Timer(time);
-                timer.Elapsed += new ElapsedEventHandler(
-                    Timer_Elapsed);
+                timer.Elapsed += Timer_Elapsed;
                 timer.AutoReset = false;
                 timer.Enabled = true;
                 System.Windows.MessageBox.Show(msg, MsgTitle, btn, icon);
